@@ -202,7 +202,7 @@ internal sealed class TrayApp : IDisposable
             _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _cfg.Token);
 
             var resp = await _http.GetAsync(url, ct);
-            rawBody  = await resp.Content.ReadAsStringAsync(ct);
+            rawBody  = await resp.Content.ReadAsStringAsync();
 
             // Both timers stop here, so polling resumes only when a new pairing succeeds or the
             // app restarts.

@@ -116,7 +116,6 @@ internal sealed class PairingForm : System.Windows.Forms.Form
         _tbServer.Left = labelW + 22; _tbServer.Top = top - 3; _tbServer.Width = fieldW;
         _tbServer.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
         _tbServer.Font = UiTheme.FontRegular(9.75f);
-        _tbServer.PlaceholderText = "https://mein-server.de";
         shell.Controls.Add(_tbServer);
         top += 34;
 
@@ -139,7 +138,6 @@ internal sealed class PairingForm : System.Windows.Forms.Form
         _tbCode.Left = labelW + 22; _tbCode.Top = top - 3; _tbCode.Width = fieldW;
         _tbCode.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
         _tbCode.Font = UiTheme.FontRegular(9.75f);
-        _tbCode.PlaceholderText = "Code vom Server eingeben";
         shell.Controls.Add(_tbCode);
         top += 34;
 

@@ -1,5 +1,5 @@
 /*
- * Starts the tray helper: sets up visual styles and DPI, creates TrayApp, runs a formless message
+ * Starts the tray helper: sets up visual styles, creates TrayApp, runs a formless message
  * loop until the application exits, then disposes the app.
  */
 using System;
@@ -25,6 +25,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }
