@@ -30,6 +30,7 @@ public abstract class AgentTest : IDisposable
         foreach (var o in _owned) o.Dispose();
         Pump(() => false, 200);
         Environment.SetEnvironmentVariable("BUSYLIGHT_DEVICES", null);
+        Directory.Delete(Dir, true);
     }
 
     protected T Own<T>(T o) where T : IDisposable { _owned.Add(o); return o; }
@@ -46,8 +47,8 @@ public abstract class AgentTest : IDisposable
         finally { SynchronizationContext.SetSynchronizationContext(old); }
     }
 
-    /// <summary>Presents devices "VID,PID,name" to the HID stand-in; each gets an empty file, and
-    /// the returned paths, in order, are where their reports land.</summary>
+    /// <summary>Presents devices to the HID stand-in as in BUSYLIGHT_DEVICES, "{path}" standing for
+    /// an empty file of each; the returned paths, in order, are where their reports land.</summary>
     protected string[] Devices(params string[] devices)
     {
         var paths = devices.Select((d, i) => Path.Combine(Dir, "dev" + i)).ToArray();
@@ -74,9 +75,6 @@ public abstract class AgentTest : IDisposable
 
     protected static T Get<T>(object o, string field) =>
         (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o);
-
-    protected static object? Call(object o, string method, params object[] args) =>
-        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(o, args);
 
     private protected static string Status(TrayApp app) => Get<ToolStripMenuItem>(app, "_miStatus").Text;
 
