@@ -133,7 +133,7 @@ internal static class BusylightController
                 {
                     // The size field describes the fixed part of the structure, not the allocated
                     // length, and must be in place before the second call fills the buffer.
-                    Marshal.WriteInt32(detail, IntPtr.Size == 8 ? 8 : 5); // cbSize der Struktur
+                    Marshal.WriteInt32(detail, IntPtr.Size == 8 ? 8 : 6); // cbSize der Struktur
                     if (!SetupDiGetDeviceInterfaceDetail(devSet, ref ifaceData, detail, needed, out _, IntPtr.Zero))
                         continue;
 
@@ -175,9 +175,10 @@ internal static class BusylightController
 
             var buf = new char[256];
             // The length is given in bytes, two per UTF-16 char, so 256 chars are passed as 512.
-            // Trailing nulls are trimmed, and a failed call yields an empty string.
-            string mfg = HidD_GetManufacturerString(h, buf, (uint)(buf.Length * 2)) ? new string(buf).TrimEnd('\0') : "";
-            string prod = HidD_GetProductString(h, buf, (uint)(buf.Length * 2)) ? new string(buf).TrimEnd('\0') : "";
+            // The text ends at the first null, so a shorter product string drops the rest of the
+            // manufacturer string left in the shared buffer; a failed call yields an empty string.
+            string mfg = HidD_GetManufacturerString(h, buf, (uint)(buf.Length * 2)) ? new string(buf).Split('\0')[0] : "";
+            string prod = HidD_GetProductString(h, buf, (uint)(buf.Length * 2)) ? new string(buf).Split('\0')[0] : "";
 
             return new HidDeviceInfo(attrs.VendorID, attrs.ProductID, mfg, prod, path, true);
         }
