@@ -40,6 +40,10 @@ internal sealed class TrayApp : IDisposable
     private bool _blinkOn = true;
     private System.Threading.Timer? _pollTimer;
     private System.Threading.Timer? _keepaliveTimer;
+    /// <summary>
+    /// Counts the StopTimers calls, so a polling run whose first fetch outlasts one creates no timers.
+    /// </summary>
+    private int _pollRun;
     private AgentConfig _cfg;
     private AgentState _state = AgentState.NotConnected;
     /// <summary>
@@ -156,13 +160,16 @@ internal sealed class TrayApp : IDisposable
     }
 
     /// <summary>
-    /// Fetches once right away, then starts the timers, even if that first fetch failed. The
+    /// Fetches once right away, then starts the timers, even if that first fetch failed, unless
+    /// StopTimers ran meanwhile (a 401, a newer pairing or Dispose). The
     /// interval has a floor of 2 seconds: PollIntervalSeconds 0 or 1 gives 2000 ms, and 30 gives
     /// 30000 ms. The interval is fixed here until polling is restarted.
     /// </summary>
     private async Task StartPollingAsync(CancellationToken ct)
     {
+        int run = _pollRun;
         await TryFetchStateAsync(ct);
+        if (run != _pollRun) return;
         int intervalMs = Math.Max(2, _cfg.PollIntervalSeconds) * 1000;
 
         _pollTimer = new System.Threading.Timer(_ =>
@@ -404,7 +411,7 @@ internal sealed class TrayApp : IDisposable
     /// Change(Infinite) stops further ticks before Dispose. The fields are nulled so later calls do
     /// nothing and StartPollingAsync can assign new timers.
     /// </summary>
-    private void StopTimers() { try { _pollTimer?.Change(Timeout.Infinite, Timeout.Infinite); _pollTimer?.Dispose(); } catch { } try { _keepaliveTimer?.Change(Timeout.Infinite, Timeout.Infinite); _keepaliveTimer?.Dispose(); } catch { } _pollTimer = null; _keepaliveTimer = null; }
+    private void StopTimers() { Interlocked.Increment(ref _pollRun); try { _pollTimer?.Change(Timeout.Infinite, Timeout.Infinite); _pollTimer?.Dispose(); } catch { } try { _keepaliveTimer?.Change(Timeout.Infinite, Timeout.Infinite); _keepaliveTimer?.Dispose(); } catch { } _pollTimer = null; _keepaliveTimer = null; }
     /// <summary>
     /// Post does not wait for the action to run; exceptions thrown inside the action, and by Post
     /// itself, are swallowed.

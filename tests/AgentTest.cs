@@ -96,31 +96,35 @@ public abstract class AgentTest : IDisposable
         return port;
     }
 
-    /// <summary>An HTTP server on 127.0.0.1 that gives every request the same answer and counts them.</summary>
+    /// <summary>An HTTP server on 127.0.0.1 that gives every request the same answer, with the status
+    /// that Status has then, and counts them; the first answer waits HoldFirstMs.</summary>
     protected sealed class FakeServer : IDisposable
     {
         private readonly HttpListener _listener = new();
         public readonly string Url = $"http://127.0.0.1:{FreePort()}";
-        public int Requests;
+        public int Requests, Status, HoldFirstMs;
 
         public FakeServer(int status, string body)
         {
+            Status = status;
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
-            _ = Serve(status, Encoding.UTF8.GetBytes(body));
+            _ = Serve(Encoding.UTF8.GetBytes(body));
         }
 
-        private async Task Serve(int status, byte[] body)
+        private async Task Serve(byte[] body)
         {
             while (true)
             {
                 HttpListenerContext ctx;
                 try { ctx = await _listener.GetContextAsync(); }
                 catch (Exception) { return; }
-                Interlocked.Increment(ref Requests);
-                ctx.Response.StatusCode = status;
-                ctx.Response.OutputStream.Write(body, 0, body.Length);
-                ctx.Response.Close();
+                _ = Task.Delay(Interlocked.Increment(ref Requests) == 1 ? HoldFirstMs : 0).ContinueWith(_ =>
+                {
+                    ctx.Response.StatusCode = Status;
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                });
             }
         }
 

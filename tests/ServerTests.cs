@@ -93,6 +93,25 @@ public class ServerTests : AgentTest
         Pump(() => Status(app) == "Status: nicht autorisiert – Pairing wiederholen");
         Assert.Equal("Status: nicht autorisiert – Pairing wiederholen", Status(app));
         Pump(() => false, 5000);
-        Assert.InRange(server.Requests, 1, 2);
+        Assert.Equal(1, server.Requests);
+    }
+
+    [Fact]
+    public void PairingWhileTheFirstFetchWaitsLeavesOnePollingThatA401Stops()
+    {
+        using var server = new FakeServer(200, "{\"ok\":true,\"token\":\"neu\"}") { HoldFirstMs = 1500 };
+        new AgentConfig { ServerUrl = server.Url, Token = "alt", PollIntervalSeconds = 2 }.Save();
+        var app = NewApp();
+        Pump(() => server.Requests == 1);
+
+        var paired = app.PairAsync(server.Url, "Lager", "4711");
+        Pump(() => paired.IsCompleted);
+        Assert.Equal("neu", AgentConfig.Load().Token);
+        Pump(() => false, 2500);
+        server.Status = 401;
+        Pump(() => Status(app) == "Status: nicht autorisiert – Pairing wiederholen");
+        int requests = server.Requests;
+        Pump(() => false, 4500);
+        Assert.Equal(requests, server.Requests);
     }
 }
