@@ -312,8 +312,8 @@ internal sealed class TrayApp : IDisposable
             var resp = await _http.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json"));
             rawBody  = await resp.Content.ReadAsStringAsync();
 
-            var trimmed2 = rawBody.TrimStart();
-            if (trimmed2.Length == 0 || trimmed2[0] != '{')
+            var trimmed = rawBody.TrimStart();
+            if (trimmed.Length == 0 || trimmed[0] != '{')
             {
                 Log.Error($"Pairing HTTP {(int)resp.StatusCode}: Server antwortet kein JSON. Body: {rawBody.Truncate(300)}");
                 return (false, $"Server antwortet kein JSON (HTTP {(int)resp.StatusCode}) – Endpoint hochgeladen?");

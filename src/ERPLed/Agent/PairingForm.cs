@@ -126,7 +126,7 @@ internal sealed class PairingForm : System.Windows.Forms.Form
         shell.Controls.Add(_tbName);
         top += 34;
 
-        System.Windows.Forms.Label lbl3 = new()
+        System.Windows.Forms.Label lblCode = new()
         {
             Text = "Pairing-Code:",
             AutoSize = true,
@@ -134,7 +134,7 @@ internal sealed class PairingForm : System.Windows.Forms.Form
             ForeColor = UiTheme.LabelText,
             Font = UiTheme.FontRegular(9.75f),
         };
-        shell.Controls.Add(lbl3);
+        shell.Controls.Add(lblCode);
         _tbCode.Left = labelW + 22; _tbCode.Top = top - 3; _tbCode.Width = fieldW;
         _tbCode.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
         _tbCode.Font = UiTheme.FontRegular(9.75f);
