@@ -229,7 +229,7 @@ internal static class BusylightController
     /// Timing-Bytes 1(schnell)-255(langsam), 0=aus. Beide 16 = sehr schnell blinken.
     /// </summary>
     public static bool SendColorBlink(string devicePath, byte r, byte g, byte b,
-        byte onTime = 16, byte offTime = 16)
+        byte onTime = BlinkFastOn, byte offTime = BlinkFastOff)
     {
         // Integer scaling truncates: 255 gives 100, 128 gives 12800 / 255 = 50, and any value
         // below 3 gives 0.
@@ -281,7 +281,7 @@ internal static class BusylightController
         int s = Math.Max(1, Math.Min(10, speed));
         // Out-of-range speeds are clamped first, so 0 behaves like 1 and 20 like 10. The division
         // is integer, so speed 2 gives 8 + 960 / 9 = 114.
-        return (byte)(8 + ((120) * (10 - s)) / 9);
+        return (byte)(8 + 120 * (10 - s) / 9);
     }
 
     /// <summary>Setzt Farbe einmalig (kein Blinken).</summary>
