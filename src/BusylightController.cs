@@ -7,7 +7,6 @@
  * opens the path again, writes once and closes it. No handle or state is kept between calls, so
  * each send needs only the device path.
  */
-using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Runtime.InteropServices;
 

@@ -7,7 +7,6 @@
  * pairing code for a token, saves it and restarts polling, while StopTimers and Dispose tear
  * everything down, and Dispose does its work at most once.
  */
-using Microsoft.Win32;
 using System.Diagnostics;
 using System.Drawing;
 using System.Net.Http.Headers;

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using ERPLed.Agent;
 
 namespace ERPLed.Agent;
 
